@@ -292,7 +292,7 @@ namespace Plugin.AutoClosing.App.Handlers
             {
                 var entity = args.Entity;
 
-                if (entity.Status == OrderStatus.Closed || !entity.IsPaid() || !entity.CheckAutoClosing() || !entity.IsActive() || entity.IsClosed())
+                if (entity.Status == OrderStatus.Closed || !entity.IsPaid() || entity.CheckAutoClosing() || !entity.IsActive() || entity.IsClosed())
                 {
                     return;
                 }
@@ -321,7 +321,7 @@ namespace Plugin.AutoClosing.App.Handlers
                     return;
                 }
 
-                if (!entity.BaseOrderId.CheckAutoClosing())
+                if (entity.BaseOrderId.CheckAutoClosing())
                 {
                     return;
                 }
