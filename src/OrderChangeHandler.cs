@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Disposables;
+using System.Threading;
 using System.Threading.Tasks;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Common;
@@ -27,9 +28,9 @@ namespace Plugin.AutoClosing.App.Handlers
         private readonly IDisposable subscriptions;
 
         /// <summary>
-        /// Keeps the two polling passes from running at the same time.
+        /// Keeps the two polling passes from running at the same time: 1 while one runs, else 0.
         /// </summary>
-        private bool updateInProgress;
+        private int updateInProgress;
 
         public OrderChangeHandler()
         {
@@ -102,8 +103,9 @@ namespace Plugin.AutoClosing.App.Handlers
         private void CheckKitchenOrder(long obj)
         {
             // The flag is shared with CheckExternalStorage. While either poll is running, the
-            // other's ticks return at once and are not retried; the next tick runs normally.
-            if (updateInProgress)
+            // other's ticks return at once and are not retried; the next tick runs normally. The
+            // flag is checked and set in one step, so two ticks at once can't both run.
+            if (Interlocked.CompareExchange(ref updateInProgress, 1, 0) != 0)
             {
                 return;
             }
@@ -111,10 +113,6 @@ namespace Plugin.AutoClosing.App.Handlers
             try
             {
                 PluginContext.Logger.Info("Start CheckKitchenOrder");
-
-                // The flag is set inside try so that the finally always clears it, even when the
-                // listing throws.
-                updateInProgress = true;
 
                 // Replays every kitchen order as an Updated event so that the same checks as a
                 // live notification apply.
@@ -128,7 +126,7 @@ namespace Plugin.AutoClosing.App.Handlers
             }
             finally
             {
-                updateInProgress = false;
+                Interlocked.Exchange(ref updateInProgress, 0);
                 PluginContext.Logger.Info("Finish CheckKitchenOrder");
             }
         }
@@ -159,15 +157,13 @@ namespace Plugin.AutoClosing.App.Handlers
 
         private void CheckExternalStorage(long obj)
         {
-            if (updateInProgress)
+            if (Interlocked.CompareExchange(ref updateInProgress, 1, 0) != 0)
             {
                 return;
             }
 
             try
             {
-                updateInProgress = true;
-
                 var kitchenDatas =
                     ExternalDataStorage.GetDataToRead()
                         .Where(
@@ -280,7 +276,7 @@ namespace Plugin.AutoClosing.App.Handlers
             }
             finally
             {
-                updateInProgress = false;
+                Interlocked.Exchange(ref updateInProgress, 0);
             }
         }
 
