@@ -100,7 +100,7 @@ namespace Plugin.AutoClosing.App.Handlers
             }
         }
 
-        private void CheckKitchenOrder(long obj)
+        private void CheckKitchenOrder(long tick)
         {
             // The flag is shared with CheckExternalStorage. While either poll is running, the
             // other's ticks return at once and are not retried; the next tick runs normally. The
@@ -155,7 +155,7 @@ namespace Plugin.AutoClosing.App.Handlers
             }
         }
 
-        private void CheckExternalStorage(long obj)
+        private void CheckExternalStorage(long tick)
         {
             if (Interlocked.CompareExchange(ref updateInProgress, 1, 0) != 0)
             {
